@@ -127,6 +127,7 @@ namespace CustomerFirmwareUpdater
             this.Shown += new System.EventHandler(this.frmDeviceUpdaterMain_Shown);
             this.Click += new System.EventHandler(this.frmDeviceUpdaterMain_Click);
             this.MouseDown += new System.Windows.Forms.MouseEventHandler(this.frmDeviceUpdaterMain_MouseDown);
+            this.MouseMove += new System.Windows.Forms.MouseEventHandler(this.Form_DeviceUpdater_MouseMove);
             this.ResumeLayout(false);
             this.PerformLayout();
 

@@ -348,6 +348,7 @@ namespace CustomerFirmwareUpdater
             else
             {
                 Application.Run(new appContextDevice());
+                ReleaseInstance();
             }
         }
 
