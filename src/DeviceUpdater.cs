@@ -910,9 +910,7 @@ namespace CustomerFirmwareUpdater
                                     br.Close();
                                     device.ResetDevice(device.avheadsethandle);
                                     device.CloseHandle(device.avheadsethandle);
-                                    // Headset verify failure uses the same STATE_VERIFY_FAIL as
-                                    // the dongle, not STATE_VERIFYHEADSET_FAIL.
-                                    stateHandler.DoState(eState.STATE_VERIFY_FAIL);
+                                    stateHandler.DoState(eState.STATE_VERIFYHEADSET_FAIL);
                                     return;
                                 }
                                 Progress = (byte)(((r * Common.PACKLEN) - Pointer) * c * 100);

@@ -24,6 +24,11 @@ namespace CustomerFirmwareUpdater
         private bool dongleFound;
         private bool headsetFound;
         /// <summary>
+        /// Set from the Update button until the update fails, so that a device arriving meanwhile
+        /// does not offer Update again.
+        /// </summary>
+        private bool updating;
+        /// <summary>
         /// Client coordinates of the last mouse-down, from which MouseMove drags the window.
         /// </summary>
         private Point lastPoint;
@@ -148,11 +153,12 @@ namespace CustomerFirmwareUpdater
         }
 
         /// <summary>
-        /// Changes the window from whichever thread raised the event.
+        /// Changes the window from whichever thread raised the event, while the window is open.
         /// </summary>
         private void OnWindow(MethodInvoker change)
         {
-            BeginInvoke(change);
+            if (IsHandleCreated)
+                BeginInvoke(change);
         }
 
         private void ShowStatus(string text)
@@ -187,11 +193,22 @@ namespace CustomerFirmwareUpdater
                 case eEvent.EVENT_INITDLL_END:
                     ShowStatus("hostapi_vmi.dll lost or broken");
                     break;
+
+                case eEvent.EVENT_UPDATE_PROGRESS:
+                    byte progress = DeviceUpdater.Progress;
+                    OnWindow(delegate { progressBar.Value = progress; });
+                    break;
+
+                case eEvent.EVENT_UPDATE_END:
+                    Finish();
+                    break;
             }
         }
 
         private void ShowDevicesFound()
         {
+            if (updating)
+                return;
             string found = dongleFound && headsetFound ? "Dongle and headset found." : dongleFound ? "Dongle found." : "Headset found.";
             OnWindow(delegate
             {
@@ -200,12 +217,118 @@ namespace CustomerFirmwareUpdater
             });
         }
 
+        /// <summary>
+        /// Starts what the version check found to be needed, shows each step, and tries a failed
+        /// part again.
+        /// </summary>
         private void HandleStateEvent(object sender, StateEvent e)
         {
+            UpdateInfo info = Common.updateInfo;
+            switch (e.Get())
+            {
+                case eState.STATE_GETFWVER_END:
+                    // A check of this round that failed has ended the round already, and a closed
+                    // window ends it too.
+                    if (info.IsUpdateFailed() || Common.fExiting)
+                        break;
+                    if (!info.GetDongleSameVersion())
+                        stateHandler.DoEvent(eEvent.EVENT_PROCESSFW_START);
+                    else if (!info.GetSameVersion())
+                        stateHandler.DoEvent(eEvent.EVENT_PROCESSHEADSETFW_START);
+                    else
+                        Finish();
+                    break;
+
+                case eState.STATE_PROCESSING_DATA:
+                    ShowStatus("Updating the dongle...");
+                    break;
+
+                case eState.STATE_VERIFY_DATA:
+                    ShowStatus("Verifying the dongle...");
+                    break;
+
+                case eState.STATE_PROCESSINGHEADSET_DATA:
+                    ShowStatus("Updating the headset...");
+                    break;
+
+                case eState.STATE_VERIFYHEADSET_DATA:
+                    ShowStatus("Verifying the headset...");
+                    break;
+
+                case eState.STATE_CHECKVER_PAIRDEV:
+                    ShowStatus("Pairing the headset with the dongle...");
+                    break;
+
+                case eState.STATE_CHECKVER_PAIRDEVEND:
+                    stateHandler.DoState(eState.STATE_PAIRING_DEV);
+                    break;
+
+                case eState.STATE_PROCESSINGDATA_FAIL:
+                case eState.STATE_DOWNLOADING_FAIL:
+                case eState.STATE_VERIFY_FAIL:
+                    info.AddDongleRetry();
+                    Retry(info.Getdongleretry(), delegate { stateHandler.DoEvent(eEvent.EVENT_PROCESSFW_START); });
+                    break;
+
+                case eState.STATE_PROCESSINGHEADSETDATA_FAIL:
+                case eState.STATE_DOWNLOADINGHEADSET_FAIL:
+                case eState.STATE_VERIFYHEADSET_FAIL:
+                    info.AddHeadsetRetry();
+                    Retry(info.Getheadsetretry(), delegate { stateHandler.DoEvent(eEvent.EVENT_PROCESSHEADSETFW_START); });
+                    break;
+
+                case eState.STATE_PAIRING_FAIL:
+                    info.AddPairRetry();
+                    Retry(info.GetPairretry(), delegate { stateHandler.DoState(eState.STATE_PAIRING_DEV); });
+                    break;
+
+                case eState.STATE_GETFWVER_FAIL:
+                    stateHandler.DoState(eState.STATE_FAILED);
+                    ShowStatus("The firmware version could not be read, so the update failed. Press Update to try again.");
+                    break;
+
+                case eState.STATE_FAILED:
+                    info.SetUpdateFailed(true);
+                    updating = false;
+                    OnWindow(delegate
+                    {
+                        labelStatus.Text = "The update failed. Press Update to try again.";
+                        buttonUpdate.EnabledSet = true;
+                    });
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Starts a failed part again until it has had UpdateInfo.RETRY_TIMES attempts in all.
+        /// </summary>
+        private void Retry(int retries, MethodInvoker again)
+        {
+            if (retries < UpdateInfo.RETRY_TIMES)
+                again();
+            else
+                stateHandler.DoState(eState.STATE_FAILED);
+        }
+
+        /// <summary>
+        /// Closes the window, so that appContextDevice opens the END window where it was.
+        /// </summary>
+        private void Finish()
+        {
+            Common.updateInfo.SetUpdateFinished(true);
+            OnWindow(Close);
         }
 
         private void buttonUpdate_Click(object sender, EventArgs e)
         {
+            updating = true;
+            buttonUpdate.EnabledSet = false;
+            progressBar.Value = 0;
+            labelStatus.Text = "Checking the firmware versions...";
+            Common.updateInfo.ClearDongleRetry();
+            Common.updateInfo.ClearHeadsetRetry();
+            Common.updateInfo.SetUpdateFailed(false);
+            RunInBackground(delegate { stateHandler.DoEvent(eEvent.EVENT_VERSION_CURRENT); });
         }
 
         private void buttonClose_Click(object sender, EventArgs e)

@@ -44,6 +44,7 @@ namespace CustomerFirmwareUpdater.Tests
             Assert.Equal(2, events.Count);
             Assert.Contains(events, e => e.GetVidPid() == new Common.VidPid("1A2B", "0202") && !e.IsConnected());
             Assert.Contains(events, e => e.GetVidPid() == new Common.VidPid("1A2B", "0F02") && e.IsConnected());
+            RunningProgram.StopListening(listener);
         }
 
         private static void Pump(int milliseconds)

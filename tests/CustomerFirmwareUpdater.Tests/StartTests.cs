@@ -58,6 +58,7 @@ namespace CustomerFirmwareUpdater.Tests
         public void PluggingTheDongleInWhileTheWindowWaitsOffersUpdate()
         {
             string conf = Devices.Use("dongle=absent", "headset=absent");
+            int logStart = RunningProgram.Log().Length;
             using (RunningProgram program = new RunningProgram())
             {
                 Assert.True(RunningProgram.Wait(() => program.Text("labelStatus").StartsWith("Waiting"), 30));
@@ -67,7 +68,7 @@ namespace CustomerFirmwareUpdater.Tests
 
                 Assert.True(RunningProgram.Wait(program.UpdateOffered, 5));
                 Assert.StartsWith("Dongle found.", program.Text("labelStatus"));
-                Assert.Contains("Device: 1A2B 0202 Connnect", RunningProgram.Log());
+                Assert.Contains("Device: 1A2B 0202 Connnect", RunningProgram.Log(logStart));
             }
         }
 
@@ -81,7 +82,7 @@ namespace CustomerFirmwareUpdater.Tests
             Task main = UiThread.Start(() => Program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             Form window = null;
             Assert.True(RunningProgram.Wait(() => (window = Application.OpenForms.OfType<frmDeviceUpdaterStep1>().FirstOrDefault()) != null, 20));
-            Assert.True(RunningProgram.Wait(() => RunningProgram.Log().Substring(logStart).Contains("EVENT_HEADSET_CONNECT"), 20));
+            Assert.True(RunningProgram.Wait(() => RunningProgram.Log(logStart).Contains("EVENT_HEADSET_CONNECT"), 20));
 
             window.Invoke(new MethodInvoker(((Button)window.Controls["buttonClose"]).PerformClick));
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -117,6 +118,11 @@ namespace CustomerFirmwareUpdater.Tests
             {
                 get { return currForm; }
             }
+
+            public DeviceListener Listener
+            {
+                get { return deviceListener; }
+            }
         }
 
         private readonly Task run;
@@ -188,6 +194,27 @@ namespace CustomerFirmwareUpdater.Tests
             if (!run.IsCompleted && !Window.IsDisposed)
                 Window.BeginInvoke(new MethodInvoker(Application.ExitThread));
             Assert.True(run.Wait(5000));
+            UiThread.Start(() => StopListening(context.Listener)).Wait();
+        }
+
+        /// <summary>
+        /// Stops a listener's timer, on the UI thread, which it would otherwise go on ticking on
+        /// into the next tests.
+        /// </summary>
+        public static void StopListening(DeviceListener listener)
+        {
+            ((System.Windows.Forms.Timer)typeof(DeviceListener).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener)).Stop();
+        }
+
+        /// <summary>
+        /// Presses Update once the program offers it.
+        /// </summary>
+        public static RunningProgram PressUpdate()
+        {
+            RunningProgram program = new RunningProgram();
+            Assert.True(Wait(program.UpdateOffered, 20));
+            program.Click("buttonUpdate");
+            return program;
         }
         public static bool Wait(Func<bool> condition, int seconds)
         {
@@ -201,7 +228,10 @@ namespace CustomerFirmwareUpdater.Tests
             return true;
         }
 
-        public static string Log()
+        /// <summary>
+        /// What the log got since the given length, or in all.
+        /// </summary>
+        public static string Log(int since = 0)
         {
             string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CustomerFirmwareUpdater.log");
             if (!File.Exists(path))
@@ -209,7 +239,7 @@ namespace CustomerFirmwareUpdater.Tests
             using (FileStream log = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (StreamReader reader = new StreamReader(log))
             {
-                return reader.ReadToEnd();
+                return reader.ReadToEnd().Substring(since);
             }
         }
     }
