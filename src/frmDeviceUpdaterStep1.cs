@@ -284,7 +284,7 @@ namespace CustomerFirmwareUpdater
 
                 case eState.STATE_GETFWVER_FAIL:
                     stateHandler.DoState(eState.STATE_FAILED);
-                    ShowStatus("The firmware version could not be read, so the update failed. Press Update to try again.");
+                    ShowStatus("The firmware version could not be read: the update failed.");
                     break;
 
                 case eState.STATE_FAILED:
