@@ -215,15 +215,12 @@ namespace CustomerFirmwareUpdater
 
                     labelHeader.ForeColor = theme.HeaderForeColor;
                     subControl.Font = pscHeaderFont;
-                    pscHeaderFont.Dispose();
                 }
                 else
                 {
                     subControl.Font = curFont;
                 }
             }
-
-            curFont.Dispose();
         }
 
         protected void Form_DeviceUpdater_Load(object sender, EventArgs e)

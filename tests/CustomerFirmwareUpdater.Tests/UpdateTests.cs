@@ -113,6 +113,21 @@ namespace CustomerFirmwareUpdater.Tests
         }
 
         [Fact]
+        public void AThemedEndWindowLeavesTheThemesFontsUsable()
+        {
+            UiThread.Start(() =>
+            {
+                Theme theme = new Theme { DefaultFont = new Font(FontFamily.GenericSansSerif, 9), CustomFont = new Font(FontFamily.GenericSerif, 12) };
+                using (frmDeviceUpdaterEND window = new frmDeviceUpdaterEND(theme))
+                {
+                    Assert.True(window.Controls["labelHeader"].Font.GetHeight() > 0);
+                    Assert.True(window.Controls["label1"].Font.GetHeight() > 0);
+                    Assert.True(theme.DefaultFont.GetHeight() > 0);
+                }
+            }).Wait();
+        }
+
+        [Fact]
         public void AVersionThatCannotBeReadFailsTheRoundAndStartsNothing()
         {
             Devices.Use("dongle_version=255");
