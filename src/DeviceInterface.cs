@@ -279,14 +279,15 @@ namespace CustomerFirmwareUpdater
         /// Dumps the firmware image held by the DLL to FW.bin in the application folder. Each line
         /// produces one byte, parsed from the line's first two hex characters, so a line such as
         /// "3F..." yields 0x3F. FileMode.Create truncates any existing FW.bin. A line shorter than
-        /// two characters or with non-hex text throws, and the exception's message is shown in a
-        /// message box.
+        /// two characters or with non-hex text throws: the exception's message is shown in a
+        /// message box, FW.bin is closed and false is returned.
         /// </summary>
         public bool ProcessFWData(bool headset)
         {
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "FW.bin", FileMode.Create);
+                fs = new FileStream(System.AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "FW.bin", FileMode.Create);
                 BinaryWriter w = new BinaryWriter(fs);
                 
                 uint numoflines = GetdDevFWLines(headset);
@@ -311,7 +312,10 @@ namespace CustomerFirmwareUpdater
             }
             catch(Exception e)
             {
+                if (fs != null)
+                    fs.Close();
                 System.Windows.Forms.MessageBox.Show(e.Message);
+                return false;
             }
            return true;
         }
