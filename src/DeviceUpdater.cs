@@ -761,11 +761,11 @@ namespace CustomerFirmwareUpdater
 
                 case eState.STATE_VERIFY_DATA:
                     {
+                        FileStream fin = null;
                         try
                         {
                             Progress = 0;
                             stateHandler.DoEvent(eEvent.EVENT_UPDATE_PROGRESS);
-                            FileStream fin;
                             BinaryReader br;
                             //	read file
                             fin = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "FW.bin", FileMode.Open);
@@ -850,18 +850,22 @@ namespace CustomerFirmwareUpdater
                         }
                         catch (System.Exception ex)
                         {
+                            if (fin != null)
+                                fin.Close();
+                            device.CloseHandle(device.avdonglehandle);
                             MessageBox.Show(ex.Message);
+                            stateHandler.DoState(eState.STATE_VERIFY_FAIL);
                         }
                     }
                     break;
 
                 case eState.STATE_VERIFYHEADSET_DATA:
                     {
+                        FileStream fin = null;
                         try
                         {
                             Progress = 0;
                             stateHandler.DoEvent(eEvent.EVENT_UPDATE_PROGRESS);
-                            FileStream fin;
                             BinaryReader br;
                             //	read file
                             fin = new FileStream(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "FW.bin", FileMode.Open);
@@ -929,7 +933,11 @@ namespace CustomerFirmwareUpdater
                         }
                         catch (System.Exception ex)
                         {
+                            if (fin != null)
+                                fin.Close();
+                            device.CloseHandle(device.avheadsethandle);
                             MessageBox.Show(ex.Message);
+                            stateHandler.DoState(eState.STATE_VERIFYHEADSET_FAIL);
                         }
                     }
                 break;
