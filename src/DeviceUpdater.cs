@@ -340,14 +340,9 @@ namespace CustomerFirmwareUpdater
                             if (state_headset == 0 || state_headset == 4)
                             {
                                 status = device.SendPowerCMD(device.avheadsethandle, true);
-                                if (status != Status.Status_SUCCESS)
-                                {
-                                    // After a failed power command the handle is closed, but the
-                                    // loop can still run again and the pair command below still
-                                    // uses this handle.
-                                    device.CloseHandle(device.avheadsethandle);
-                                }
-                                else
+                                // After a failed power command the handle stays open: the loop
+                                // checks the state again and the pair command below uses it.
+                                if (status == Status.Status_SUCCESS)
                                 {
                                     System.Threading.Thread.Sleep(1000);
                                 }
