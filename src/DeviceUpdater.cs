@@ -55,10 +55,9 @@ namespace CustomerFirmwareUpdater
 
         public void UnsubscribeEvents(ref DeviceListener rDeviceListener)
         {
-            // RaiseStateEvent is not removed here, so HandleStateEvent stays attached after
-            // UnsubscribeEvents.
             stateHandler.RaiseUpdaterEvent -= new EventHandler<UpdaterEvent>(HandleUpdaterEvent);
             rDeviceListener.RaiseDeviceEvent -= new EventHandler<DeviceListenerEvent>(HandleDeviceListenerEvent);
+            stateHandler.RaiseStateEvent -= new EventHandler<StateEvent>(HandleStateEvent);
         }
 
         public Common.VidPid GetDeviceVidPid() 

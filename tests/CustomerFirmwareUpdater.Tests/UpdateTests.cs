@@ -183,7 +183,7 @@ namespace CustomerFirmwareUpdater.Tests
         }
 
         [Fact]
-        public void AFailedHeadsetVerifyRaisesTheHeadsetsFailState()
+        public void AFailedHeadsetVerifyRaisesTheHeadsetsFailStateUntilTheUpdaterUnsubscribes()
         {
             UiThread.Start(HeadsetVerifyFails).Wait();
         }
@@ -192,7 +192,8 @@ namespace CustomerFirmwareUpdater.Tests
         {
             Devices.Use();
             Common.updateInfo = new UpdateInfo("1A2B", "0101", "", "", "", "", 12, 14, "1A2B", "0202", "1A2B", "0F01", "1A2B", "0F02");
-            File.WriteAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FW.bin"), new byte[16]);
+            // The program's path: the test host's ApplicationBase has no closing slash.
+            File.WriteAllBytes(AppDomain.CurrentDomain.SetupInformation.ApplicationBase + "FW.bin", new byte[16]);
             Common.FileLen = 16;
             StateHandler states = new StateHandler();
             DeviceInterface device = new DeviceInterface();
@@ -208,6 +209,12 @@ namespace CustomerFirmwareUpdater.Tests
 
             Assert.Contains(eState.STATE_VERIFYHEADSET_FAIL, seen);
             Assert.DoesNotContain(eState.STATE_VERIFY_FAIL, seen);
+
+            // Once unsubscribed, the updater no longer runs the states.
+            updater.UnsubscribeEvents(ref listener);
+            seen.Clear();
+            states.DoState(eState.STATE_VERIFYHEADSET_DATA);
+            Assert.Equal(eState.STATE_VERIFYHEADSET_DATA, Assert.Single(seen));
         }
     }
 }
